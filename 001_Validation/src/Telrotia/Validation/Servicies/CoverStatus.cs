@@ -1,0 +1,10 @@
+using System.Timers;
+
+namespace Telrotia.Validation.Servicies {
+    public enum CoverStatus {
+        Open,
+        Closed,
+        Locked,
+        Unknown
+    }
+}

@@ -1,0 +1,3 @@
+namespace Telrotia.Validation.Servicies {
+    public delegate PrintRequestFileParser CreatePrintRequestFileParser();
+}
