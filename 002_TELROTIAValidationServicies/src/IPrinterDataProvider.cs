@@ -1,4 +1,3 @@
-using TELROTIA.Local;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 

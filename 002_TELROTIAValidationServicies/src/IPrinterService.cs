@@ -6,7 +6,6 @@ using System.ServiceModel.Description;
 using System.Windows;
 using System.ServiceModel.Channels;
 using System.Timers;
-using TELROTIA.Validation.MQTT;
 
 namespace TELROTIA.Validation.Servicies
 {

@@ -380,7 +380,7 @@ namespace TELROTIA.Validation.Servicies
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/{2}", this.TagPrefix, serialNumber, "UsedMaterial");
-            tagValue = string.Format("{0}", (int)(ActualPrintStatus.UsedMaterial * 100));
+            tagValue = string.Format("{0}", (int)(ActualPrintStatus.UsedMaterial.GetValueOrDefault() * 100));
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/{2}", this.TagPrefix, serialNumber, "ElapsedTime");
@@ -433,7 +433,7 @@ namespace TELROTIA.Validation.Servicies
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/LastPrint/{2}", this.TagPrefix, serialNumber, "UsedMaterial");
-            tagValue = string.Format("{0}", (int)(ActualPrintStatus.UsedMaterial * 100));
+            tagValue = string.Format("{0}", (int)(ActualPrintStatus.UsedMaterial.GetValueOrDefault() * 100));
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/LastPrint/{2}", this.TagPrefix, serialNumber, "JobTitle");

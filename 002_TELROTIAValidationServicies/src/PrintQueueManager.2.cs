@@ -157,8 +157,8 @@ namespace TELROTIA.Validation.Servicies
                         // Si estamos recuperando los ficheros pendientes re-asignamos el Id en caso de modificación para respetar el original
                         if (restoring)
                         {
-                            string idxStr = String.Format("\\{0}_", assignedId);
-                            req.FilePath = req.FilePath.Replace(idxStr, "\\");
+                            string idxStr = String.Format("{0}{1}_", Path.DirectorySeparatorChar, assignedId);
+                            req.FilePath = req.FilePath.Replace(idxStr, Path.DirectorySeparatorChar.ToString());
                         }
 
                         // El fichero que llega es localmente -- por ahora
@@ -225,11 +225,11 @@ namespace TELROTIA.Validation.Servicies
                 string ext = Path.GetExtension(req.FilePath);
 
                 // IdOrden_NombreOriginal
-                localFile = String.Format("{0}\\{1}_{2}{3}", ActiveDirectory, req.Id, baseName, ext);
+                localFile = String.Format("{0}{4}{1}_{2}{3}", ActiveDirectory, req.Id, baseName, ext, Path.DirectorySeparatorChar);
 
                 if (!restoring)
                 {
-                    string localReqFile = String.Format("{0}\\{1}_{2}{3}", ActiveDirectory, req.Id, baseName, req.ReqExtension);
+                    string localReqFile = String.Format("{0}{4}{1}_{2}{3}", ActiveDirectory, req.Id, baseName, req.ReqExtension, Path.DirectorySeparatorChar);
 
                     await Task.Run(() => File.Copy(req.FilePath, localFile, true));
 
@@ -278,7 +278,7 @@ namespace TELROTIA.Validation.Servicies
 
             string nameWithoutExt = Path.GetFileNameWithoutExtension(req.FilePath);
 
-            requestFile = String.Format("{0}\\{1}{2}", ActiveDirectory, nameWithoutExt, ".telrotiaPrintRequest");
+            requestFile = String.Format("{0}{3}{1}{2}", ActiveDirectory, nameWithoutExt, ".telrotiaPrintRequest", Path.DirectorySeparatorChar);
 
             doc.Save(requestFile);
         }
@@ -331,7 +331,7 @@ namespace TELROTIA.Validation.Servicies
         public string ActiveDirectory
         {
             get {
-                return String.Format("{0}\\active", monitorPath);
+                return String.Format("{0}{1}active", monitorPath, Path.DirectorySeparatorChar);
             }
         }
 

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Xml;
 
 using TheArtOfDev.HtmlRenderer.PdfSharp;
-using TELROTIA.Local;
 
 
 namespace TELROTIA.Validation.Servicies

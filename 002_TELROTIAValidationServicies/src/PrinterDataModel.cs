@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace TELROTIA.Validation.Servicies
 {
@@ -230,6 +231,7 @@ namespace TELROTIA.Validation.Servicies
     }
 
     // Estado de una peticion de impresion gestionada por la cola
+    [KnownType(typeof(TelrotiaPrintFileStatus)), KnownType(typeof(ExocadPrintFileStatus))]
     public abstract class PrintFileStatus
     {
         // Extension del fichero de peticion asociado

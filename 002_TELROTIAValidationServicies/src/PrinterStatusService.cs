@@ -133,7 +133,7 @@ namespace TELROTIA.Validation.Servicies
                         }
                     }
 
-                    Color enumColor = ColorTranslator.FromHtml(colorState);
+                    Color enumColor = Color.FromArgb(ColorTranslator.FromHtml(colorState).ToArgb());
 
                     // RECOVERY PRONTO
                     if (enumColor == RGB_PRONTO)
@@ -366,7 +366,7 @@ namespace TELROTIA.Validation.Servicies
                         justSubscribed = false;
                     } else
                     {
-                        var fullPath = string.Format("{0}\\{1}", repositoryPath, requestedPrintFile);
+                        var fullPath = string.Format("{0}{2}{1}", repositoryPath, requestedPrintFile, Path.DirectorySeparatorChar);
                         var response = queueMngr.AddRemoteFile(new PrintFileRequest()
                         {
                             FilePath = fullPath,
@@ -429,7 +429,7 @@ namespace TELROTIA.Validation.Servicies
         {
             List<string> materialList = new List<string>();
             string path = Directory.GetCurrentDirectory();
-            string modelPath = string.Format("{0}\\Configurazioni\\Macro\\Strategie", path);
+            string modelPath = Path.Combine(path, "Configurazioni", "Macro", "Strategie");
             if (Directory.Exists(modelPath))
             {
                 foreach (var dir in Directory.GetDirectories(modelPath))
