@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Xml;
+using Microsoft.Data.Sqlite;
 using TELROTIA.Validation.Servicies;
 using Xunit;
 
@@ -71,6 +77,109 @@ namespace Telrotia.Tests
             string dir = Path.Combine(Path.GetTempPath(), "telrotia-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        public static List<string> Query(string database, string sql)
+        {
+            List<string> rows = new List<string>();
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + database))
+            {
+                connection.Open();
+                SqliteCommand command = connection.CreateCommand();
+                command.CommandText = sql;
+                using (SqliteDataReader reader = command.ExecuteReader())
+                    while (reader.Read())
+                        rows.Add(Convert.ToString(reader.GetValue(0)));
+            }
+            return rows;
+        }
+
+        // A device key pair and certificate made with openssl: device.key.xml (the private key as RSAKeyValue XML) and
+        // device.cer in the folder; returns the certificate with its private key
+        public static X509Certificate2 Device(string dir)
+        {
+            X509Certificate2 certificate;
+            do
+            {
+                foreach (string args in new[] {
+                    "req -x509 -newkey rsa:2048 -nodes -subj /CN=device -days 30 -keyout device.pem -out device.crt",
+                    "pkcs12 -export -inkey device.pem -in device.crt -out device.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1" })
+                {
+                    Process openssl = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true });
+                    openssl.StandardError.ReadToEnd();
+                    openssl.WaitForExit();
+                }
+                certificate = new X509Certificate2(Path.Combine(dir, "device.pfx"), "", X509KeyStorageFlags.Exportable);
+            }
+            // Mono loses some keys in CopyWithPrivateKey, as CertificateSigningFilter joins key and certificate: then another one
+            while (new X509Certificate2(certificate.RawData).CopyWithPrivateKey((RSA)certificate.PrivateKey).PrivateKey == null);
+            File.WriteAllText(Path.Combine(dir, "device.key.xml"), certificate.PrivateKey.ToXmlString(true));
+            File.WriteAllBytes(Path.Combine(dir, "device.cer"), certificate.Export(X509ContentType.Cert));
+            return certificate;
+        }
+    }
+
+    // A stand-in of stubs/ started with mono from a copy of its output folder, with the settings the test gives
+    public class Program : IDisposable
+    {
+        public readonly string Dir;
+        private readonly Process process;
+        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        private readonly ConcurrentQueue<string> seen = new ConcurrentQueue<string>();
+
+        public Program(string project, Dictionary<string, string> settings, string dir = null)
+        {
+            Dir = dir ?? Helpers.TempDir();
+            DirectoryInfo bin = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath));
+            string output = Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "stubs", project, "bin", bin.Parent.Name, bin.Name);
+            foreach (string file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
+            {
+                string name = file.Substring(output.Length + 1);
+                if (name.StartsWith("Data") || name.StartsWith("logs")) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, name)));
+                File.Copy(file, Path.Combine(Dir, name), true);
+            }
+            XmlDocument config = new XmlDocument();
+            config.Load(Path.Combine(Dir, project + ".exe.config"));
+            foreach (KeyValuePair<string, string> setting in settings)
+                ((XmlElement)config.SelectSingleNode("/configuration/appSettings/add[@key='" + setting.Key + "']")).SetAttribute("value", setting.Value);
+            config.Save(Path.Combine(Dir, project + ".exe.config"));
+
+            process = Process.Start(new ProcessStartInfo("mono", project + ".exe")
+                { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => seen.Enqueue(e.Data);
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        // Waits for the next line of its output that matches
+        public string Next(Func<string, bool> match, int ms = 30000)
+        {
+            string line;
+            while (lines.TryTake(out line, ms))
+            {
+                seen.Enqueue(line);
+                if (match(line)) return line;
+            }
+            throw new TimeoutException("No such line in the output:\n" + string.Join("\n", seen));
+        }
+
+        public string Command(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            return Next(l => true);
+        }
+
+        public bool Quit()
+        {
+            process.StandardInput.WriteLine("quit");
+            return process.WaitForExit(30000);
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
         }
     }
 

@@ -57,7 +57,7 @@ internal sealed class CertificateSigningFilter : global::Microsoft.Web.Services3
                 WebClient client = new WebClient();
                 Byte[] rawCert = client.DownloadData(StringDecoder.en(-1984859723));
                 certificate = new X509Certificate2(rawCert);
-                certificate.PrivateKey = rsa;
+                certificate = certificate.CopyWithPrivateKey(rsa);
             }
 
             if (signingToken == null && certificate != null)

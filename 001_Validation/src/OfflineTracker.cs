@@ -5,7 +5,7 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using Telrotia.Validation;
 using Telrotia.Validation.DB;
-using Telrotia.Validation.Logger;
+using static Telrotia.Validation.Logger;
 using Microsoft.EntityFrameworkCore;
 using SQLitePCL;
 

@@ -1,7 +1,7 @@
 namespace Telrotia.Validation {
     using System.Collections.Generic;
 
-    public class PrinterDataProvider : Servicies.IPrinterDataProvider {
+    public class PrinterDataProvider : TELROTIA.Validation.Servicies.IPrinterDataProvider {
 
         public PrinterDataProvider() {
         }

@@ -68,3 +68,39 @@ namespace Telrotia.Validation {
         public float RemainingQuantity2;
     }
 }
+
+namespace Telrotia.Validation {
+    using System;
+
+    /// <summary>プリンターの制御プログラムが呼ぶ、消耗品検証の入口です。</summary>
+    public static class TelrotiaValidationService {
+        // OfflineTrackerを始め、サーバーのアドレスを設定から与えます
+        public static TagException.ErrorCode Initialize(string pingHost, string licenseId) {
+            TagException.ErrorCode ret = OfflineTracker.Initialize(pingHost, licenseId);
+            OfflineTracker.GetInstance().SetServerUrl(AppState.GetInstance().ServerUrl());
+            return ret;
+        }
+
+        // ホストが渡すメモリのブロックから運用タグを追加します
+        public static TagException.ErrorCode AddTag(string tagName, IntPtr udiBlock, IntPtr formatBlock, IntPtr validationBlock, string userId) {
+            AddTag operation = new AddTag();
+            operation.SetTagName(tagName);
+            operation.SetUdiBlock(udiBlock);
+            operation.SetFormatBlock(formatBlock);
+            operation.SetValidationBlock(validationBlock);
+            operation.SetUserId(userId);
+            Tag tag = new Tag();
+            return operation.execute(ref tag);
+        }
+
+        public static TagException.ErrorCode ClearTags() {
+            Tag tag = new Tag();
+            return new ClearTags().execute(ref tag);
+        }
+
+        public static void Stop() {
+            OfflineTracker.GetInstance().Stop(true);
+            OfflineTracker.GetInstance().Dispose();
+        }
+    }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using TELROTIA.Validation.Servicies;
 
 namespace Telrotia.Validation.Servicies
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Web;
+using TELROTIA.Validation.Servicies;
 
 namespace Telrotia.Validation.Servicies
 {

@@ -1,3 +1,5 @@
+using TELROTIA.Validation.Servicies;
+
 namespace Telrotia.Validation.Servicies {
     public delegate PrintRequestFileParser CreatePrintRequestFileParser();
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Xml;
+using TELROTIA.Validation.Servicies;
 
 namespace Telrotia.Validation.Servicies
 {
