@@ -165,12 +165,6 @@ namespace Telrotia.Tests
             throw new TimeoutException("No such line in the output:\n" + string.Join("\n", seen));
         }
 
-        public string Command(string command)
-        {
-            process.StandardInput.WriteLine(command);
-            return Next(l => true);
-        }
-
         public bool Quit()
         {
             process.StandardInput.WriteLine("quit");
