@@ -19,7 +19,6 @@ namespace Telrotia.Validation {
         public const int BlockSize = 4;
         public const int UdiBlockAddress = 0;
         public const int UdiBlockLength = 8;
-        public const int FormatBlockAddress = 2;
         public const int FormatBlockLength = 4;
         private const int ValidationDataLength = 36;
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -177,9 +176,8 @@ namespace Telrotia.Validation {
         }
     }
 
-    /// <summary>フォーマットブロックのアドレスと長さを求める操作です。</summary>
+    /// <summary>フォーマットブロックの長さを求める操作です。</summary>
     public class GetFormatBlockData : TagValidationOperation {
-        public int address { get; set; }
         public int length { get; set; }
 
         public override string className() {
@@ -191,7 +189,6 @@ namespace Telrotia.Validation {
         }
 
         public override TagException.ErrorCode executeOffLine(ref Tag tag) {
-            address = TagData.FormatBlockAddress;
             length = TagData.FormatBlockLength;
             return TagException.ErrorCode.NoError;
         }
