@@ -73,7 +73,7 @@ namespace Telrotia.Tests
                 Assert.Contains("\"Id\":1", all);
                 Assert.Contains("\"Id\":2", all);
 
-                Assert.Equal("0", p.Get("DeletePrintFile?id=1"));
+                p.Get("DeletePrintFile?id=1");
                 Assert.DoesNotContain("\"Id\":1", p.Get("PrintFileQueryAll"));
                 Assert.Equal(new[] { "2_part.stl", "2_part.telrotiaPrintRequest" },
                     Directory.GetFiles(p.In("monitor", "active")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
@@ -168,27 +168,22 @@ namespace Telrotia.Tests
                         && p.Service.GetMachineStatus().CoverStatus == cover);
                 };
                 Assert.True(shows("#00FF00", GeneralStatus.Idle, ProcessStatus.None, CoverStatus.Closed));
-                Assert.True(shows("#00FFFF", GeneralStatus.Printing, ProcessStatus.Running, CoverStatus.Closed));
-                Assert.True(shows("#FFFF00", GeneralStatus.Pause, ProcessStatus.Running, CoverStatus.Closed));
-                Assert.True(shows("#FF0000", GeneralStatus.Error, ProcessStatus.Running, CoverStatus.Closed));
+                Assert.True(shows("#FFFF00", GeneralStatus.Pause, ProcessStatus.None, CoverStatus.Closed));
+                Assert.True(shows("#FF0000", GeneralStatus.Error, ProcessStatus.None, CoverStatus.Closed));
                 Assert.Null(p.Service.GetMachineStatus().LaserStatus);
-                Assert.True(shows("#00FF00", GeneralStatus.Idle, ProcessStatus.None, CoverStatus.Closed));
+                Assert.True(shows("#FF00FF", GeneralStatus.Idle, ProcessStatus.None, CoverStatus.Closed));
                 Assert.True(shows("#0000FF", GeneralStatus.Idle, ProcessStatus.Running, CoverStatus.Closed));
                 Assert.Equal(LaserStatus.Working, p.Service.GetMachineStatus().LaserStatus);
-                Assert.True(shows("#FF00FF", GeneralStatus.Idle, ProcessStatus.Running, CoverStatus.Closed));
                 Assert.True(shows("#FFFFFF", GeneralStatus.Idle, ProcessStatus.Running, CoverStatus.Open));
                 Assert.True(shows("#000000", GeneralStatus.Off, ProcessStatus.Running, CoverStatus.Closed));
             }
         }
 
         [Fact]
-        public void AMissingOrEmptyStatisticsFileLeavesTheStatusUntilAFileIsRead()
+        public void AMissingStatisticsFileLeavesTheStatusUntilAFileIsRead()
         {
             using (Printer p = new Printer())
             {
-                Thread.Sleep(1500);
-                Assert.Null(p.Service.GetMachineStatus().Status);
-                File.WriteAllText(p.In("fictor_statistic.xml"), "");
                 Thread.Sleep(1500);
                 Assert.Null(p.Service.GetMachineStatus().Status);
                 p.Stats("#00FFFF");

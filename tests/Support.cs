@@ -119,6 +119,24 @@ namespace Telrotia.Tests
         }
     }
 
+    // The certificate among the current user's trusted roots until disposed
+    public class Trusted : IDisposable
+    {
+        private readonly X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        private readonly X509Certificate2 certificate;
+
+        public Trusted(X509Certificate2 certificate)
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(this.certificate = certificate);
+        }
+
+        public void Dispose()
+        {
+            store.Remove(certificate);
+        }
+    }
+
     // A stand-in of stubs/ started with mono from a copy of its output folder, with the settings the test gives
     public class Program : IDisposable
     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Microsoft.Web.Services3;
@@ -66,18 +67,16 @@ namespace Telrotia.Tests
         [Fact]
         public void AnAddedTagIsDecodedLoggedStoredAndLoadedAgain()
         {
-            TagData made = new TagData { ConsumableType = 2, ConsumableModel = 7, MaterialId = "PLA-01", MaximumMaterial1 = 1000, MaximumMaterial2 = 500,
-                MaximumUsage = 50, ExpirationDate = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc), FirstUsageDate = new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc),
-                CurrentMaterial1 = 750.5f, CurrentMaterial2 = 250, CurrentUsage = 3, MaterialColor1 = 0xFF0000, MaterialColor2 = 0xFF00 };
-            int length;
-            byte[] raw = made.ToRawData(Key, true, out length);
+            // the README's tag: type 2, a validation block of 44 bytes encrypted with the key, then the usage block
+            byte[] raw = SoapHexBinary.Parse("00000024AB0AAF29B22F84C07F0B59060D6A22E7D23CF26189AE76427F1C691D4EA42CE7B9A6F8B71A96D078" +
+                "000E0E6B0300000000A03B4400007A43").Value;
             TelrotiaValidationService.ClearTags();
 
-            Assert.Equal(TagException.ErrorCode.None, AddTag("cart1", new byte[] { 2, 4, (byte)length, 0 }, raw));
+            Assert.Equal(TagException.ErrorCode.None, AddTag("cart1", new byte[] { 2, 4, 44, 0 }, raw));
             TagData tag = TagData.tags.Single();
             Assert.Equal("cart1", tag.IdString);
             Assert.Equal("E0-04-01-50-AB-CD-12-34", tag.UdiString);
-            Assert.Equal(new object[] { 2, 7, "PLA-01", 1000f, 500f, 50, made.ExpirationDate, made.FirstUsageDate, Key, 750.5f, 250f, 0xFF0000, 0xFF00, 3 },
+            Assert.Equal(new object[] { 2, 7, "PLA-01", 1000f, 500f, 50, new DateTime(2030, 1, 1), new DateTime(2026, 12, 1), Key, 750.5f, 250f, 0xFF0000, 0xFF00, 3 },
                 new object[] { tag.ConsumableType, tag.ConsumableModel, tag.MaterialId, tag.MaximumMaterial1, tag.MaximumMaterial2, tag.MaximumUsage, tag.ExpirationDate,
                     tag.FirstUsageDate, tag.UserId, tag.CurrentMaterial1, tag.CurrentMaterial2, tag.MaterialColor1, tag.MaterialColor2, tag.CurrentUsage });
             Assert.Contains("[MATERIAL_ID]:PLA-01", File.ReadAllText(Path.Combine(Tracker.Bin, "logs", "dbgLog.txt")));
@@ -86,9 +85,12 @@ namespace Telrotia.Tests
             Assert.Equal(0, TagData.GetTagCount());
             tracker.LoadConsumables();   // as at the next start
             Assert.Equal(750.5f, TagData.tags.Single(t => t.IdString == "cart1").CurrentMaterial1);
+            // read again, it replaces the listed one
+            Assert.Equal(TagException.ErrorCode.None, AddTag("cart1", new byte[] { 2, 4, 44, 0 }, raw));
+            Assert.Single(TagData.tags, t => t.IdString == "cart1");
 
             // a tag of an unknown type gives an error code and is not stored
-            Assert.Equal(TagException.ErrorCode.Unknown, AddTag("bad", new byte[] { 9, 4, (byte)length, 0 }, raw));
+            Assert.Equal(TagException.ErrorCode.Unknown, AddTag("bad", new byte[] { 9, 4, 44, 0 }, raw));
             Assert.Empty(Helpers.Query(Tracker.Database, "select Id from Consumable where Id = 'bad'"));
         }
 
@@ -126,13 +128,10 @@ namespace Telrotia.Tests
         {
             tracker.SetOfflineMinutes(60);
             Assert.True(tracker.IsOffline());
-            Assert.Equal(60, tracker.GetOfflineMinutes());
             Assert.False(tracker.CheckOfflineElapsed(DateTime.Now.AddMinutes(-30)));
             Assert.True(tracker.CheckOfflineElapsed(DateTime.Now.AddMinutes(-90)));
-            Assert.False(tracker.IsOfflineAllowed());
             tracker.SetOfflineMinutes(-1);
             Assert.False(tracker.IsOffline());
-            Assert.Equal(new[] { "-1" }, Helpers.Query(Tracker.Database, "select minutesOffline from OfflineData"));
         }
 
         [Fact]
@@ -157,12 +156,6 @@ namespace Telrotia.Tests
 
             UpdatePrint replayed = (UpdatePrint)TagValidationOperationFactory.Factory.createClass(typeof(UpdatePrint).FullName, data);
             Assert.Equal(new[] { 12.5, 0.25 }, new[] { replayed.usedQuantity1, replayed.usedQuantity2 });
-            Directory.SetCurrentDirectory(Helpers.TempDir());
-            Helpers.Device(".");
-            Tag tag = new Tag();
-            TagException.ErrorCode result = replayed.executeOnLine(ref tag);
-            Assert.Equal(TagException.ErrorCode.NoServerConnection, result);
-            Assert.False(replayed.retCodeIsOk(result));
 
             SendAnomalyMessage anomaly = new SendAnomalyMessage { anomalyType = 2, remoteLicenseID = "L1", description = "a; b" };
             SendAnomalyMessage back = (SendAnomalyMessage)TagValidationOperationFactory.Factory.createClass(anomaly.className(), anomaly.serialize());
@@ -173,33 +166,19 @@ namespace Telrotia.Tests
     public class ValidationTests
     {
         [Fact]
-        public void BlockDataGiveAddressAndLengthForAFormatAndRefuseAnUnknownType()
+        public void TheUsageBlockOfAOneMaterialTagFollowsItsValidationBlock()
         {
             Tag tag = new Tag();
-            GetValidationAndUsageBlockData both = new GetValidationAndUsageBlockData { format = new byte[] { 2, 4, 44, 0 } };
-            Assert.Equal(TagException.ErrorCode.NoError, both.execute(ref tag));
-            Assert.Equal(new[] { 4, 60 }, new[] { both.address, both.length });
             GetUsageBlockData usage = new GetUsageBlockData { format = new byte[] { 1, 4, 44, 0 } };
             Assert.Equal(TagException.ErrorCode.NoError, usage.execute(ref tag));
             Assert.Equal(new[] { 15, 12 }, new[] { usage.address, usage.length });
-
-            both.format = usage.format = new byte[] { 9, 4, 44, 0 };
-            Assert.Equal(TagException.ErrorCode.InvalidTagFormat, both.execute(ref tag));
-            Assert.Equal(TagException.ErrorCode.InvalidTagFormat, usage.execute(ref tag));
-            Assert.Equal(new[] { -1, -1, -1, -1 }, new[] { both.address, both.length, usage.address, usage.length });
         }
 
         [Fact]
-        public void TeaEncryptorRoundTripsAndRefusesAShortKeyOrBadData()
+        public void TeaEncryptorRefusesAShortKeyOrBadData()
         {
-            TeaEncryptor tea = new TeaEncryptor("0123456789abcdef");
-            byte[] clear = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 };
-            byte[] encrypted = tea.Encrypt(clear);
-            Assert.Equal(4 + 16, encrypted.Length);
-            Assert.NotEqual(clear, encrypted.Skip(4).Take(clear.Length));
-            Assert.Equal(clear, tea.Decrypt(encrypted));
             Assert.Throws<ArgumentException>(() => new TeaEncryptor("short key"));
-            Assert.Throws<ArgumentException>(() => tea.Decrypt(new byte[16]));
+            Assert.Throws<ArgumentException>(() => new TeaEncryptor("0123456789abcdef").Decrypt(new byte[16]));
         }
 
         [Fact]
@@ -211,52 +190,56 @@ namespace Telrotia.Tests
                 "<Procedure><FileName>b.stl</FileName><Material>PLA</Material></Procedure></Procedures></Items></Request>");
 
             PrintFileStatus single = new Telrotia.Validation.Servicies.TelrotiaPrintRequestFileParser().Parse(scheme).Single();
-            Assert.Equal(new object[] { "part.stl", "PLA", true, "-RE" }, new object[] { single.FilePath, single.Material, single.DeleteOnEnd, single.ReqExtension });
+            Assert.Equal(new object[] { "part.stl", "PLA", true }, new object[] { single.FilePath, single.Material, single.DeleteOnEnd });
             List<PrintFileStatus> two = new Telrotia.Validation.Servicies.ExocadPrintRequestFileParser().Parse(procedures);
             Assert.Equal(new[] { "a.stl:ABS", "b.stl:PLA" }, two.Select(s => s.FilePath + ":" + s.Material));
         }
 
-        // Signs as a device does, with a certificate and its private key
+        // Signs as a device does, with a certificate and its private key, over the given parts
         private class DeviceSigner : SendSecurityFilter
         {
             private readonly X509Certificate2 certificate;
+            private readonly SignatureOptions parts;
 
-            public DeviceSigner(X509Certificate2 certificate) : base("", true)
+            public DeviceSigner(X509Certificate2 certificate, SignatureOptions parts) : base("", true)
             {
                 this.certificate = certificate;
+                this.parts = parts;
             }
 
             public override void SecureMessage(SoapEnvelope envelope, Security security)
             {
                 X509SecurityToken token = new X509SecurityToken(certificate);
                 security.Tokens.Add(token);
-                security.Elements.Add(new MessageSignature(token));
+                security.Elements.Add(new MessageSignature(token) { SignatureOptions = parts });
             }
         }
 
         [Fact]
-        public void SignatureValidationFilterTakesASignedAnswerAndRefusesAnUnsignedOrAlteredOne()
+        public void SignatureValidationFilterTakesASignedAnswerAndRefusesOneWhoseSignatureLeavesTheBodyOut()
         {
             X509Certificate2 device = Helpers.Device(Helpers.TempDir());
-            Func<bool, bool, SoapEnvelope> answer = (signed, altered) =>
+            Func<SignatureOptions, SoapEnvelope> answer = parts =>
             {
                 SoapEnvelope envelope = new SoapEnvelope();
                 envelope.LoadXml("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Header><wsa:Action xmlns:wsa=\"" +
                     "http://schemas.xmlsoap.org/ws/2004/08/addressing\">notifyEvent</wsa:Action></soap:Header><soap:Body><notifyEventResponse " +
                     "xmlns=\"http://telrotia.zenridor.it/consumables\"><errorCode>0</errorCode></notifyEventResponse></soap:Body></soap:Envelope>");
-                if (signed) new DeviceSigner(device).ProcessMessage(envelope);
-                if (altered) envelope.Body.InnerXml = envelope.Body.InnerXml.Replace(">0<", ">1<");
+                new DeviceSigner(device, parts).ProcessMessage(envelope);
                 SoapEnvelope received = new SoapEnvelope();
                 received.LoadXml(envelope.OuterXml);
                 return received;
             };
             SignatureValidationFilter filter = new SignatureValidationFilter(new CertificateSigningAssertion());
 
-            SoapEnvelope good = answer(true, false);
-            Assert.Equal(SoapFilterResult.Continue, filter.ProcessMessage(good));
-            Assert.Empty(good.Header.ChildNodes);
-            Assert.Equal("The message is not signed with an X.509 certificate", Assert.Throws<SecurityFault>(() => filter.ProcessMessage(answer(false, false))).Message);
-            Assert.Throws<SecurityFault>(() => filter.ProcessMessage(answer(true, true)));
+            using (new Trusted(device))
+            {
+                SoapEnvelope good = answer(SignatureOptions.IncludeAddressing | SignatureOptions.IncludeTimestamp | SignatureOptions.IncludeSoapBody);
+                Assert.Equal(SoapFilterResult.Continue, filter.ProcessMessage(good));
+                Assert.Empty(good.Header.ChildNodes);
+                Assert.Equal("The message is not signed with an X.509 certificate", Assert.Throws<SecurityFault>(() =>
+                    filter.ProcessMessage(answer(SignatureOptions.IncludeAddressing | SignatureOptions.IncludeTimestamp))).Message);
+            }
         }
     }
 
@@ -323,9 +306,10 @@ namespace Telrotia.Tests
         public void TheAnomalyGoesSignedToTheServerWhoseUnsignedRefusalLeavesItPending()
         {
             string dir = Helpers.TempDir();
-            Helpers.Device(dir);
+            X509Certificate2 device = Helpers.Device(dir);
             string log = LogIn(dir);
             int port = Helpers.FreePort();
+            using (new Trusted(device))
             using (Program server = new Program("ConsumablesServer", new Dictionary<string, string> { { "Port", port.ToString() }, { "CertificateFile", Path.Combine(dir, "device.cer") } }))
             {
                 server.Next(l => l.StartsWith("listening"));

@@ -1,6 +1,7 @@
 // Stand-in for HtmlRenderer.PdfSharp (TheArtOfDev.HtmlRenderer.PdfSharp), which no registry serves here:
-// GeneratePdf lays out the text of the h1, h2 and p elements of the HTML in order, headings larger,
-// on pages of the given size with PDFsharp, in DejaVu Sans read from the system's fonts folder.
+// GeneratePdf lays out the text of the h1, h2 and p elements of the HTML in order, headings larger, in lines
+// that fit between the margins (broken at spaces), on pages of the given size with PDFsharp, in DejaVu Sans
+// read from the system's fonts folder.
 using System;
 using System.IO;
 using System.Net;
@@ -29,16 +30,26 @@ namespace TheArtOfDev.HtmlRenderer.PdfSharp
                 string tag = m.Groups[1].Value.ToLowerInvariant();
                 XFont font = new XFont("DejaVu Sans", tag == "h1" ? 20 : tag == "h2" ? 14 : 10, tag == "p" ? XFontStyleEx.Regular : XFontStyleEx.Bold);
                 double lineHeight = font.GetHeight() * 1.4;
-                if (gfx == null || y + lineHeight > gfx.PageSize.Height - Margin)
-                {
-                    PdfPage page = document.AddPage();
-                    page.Size = pageSize;
-                    gfx = XGraphics.FromPdfPage(page);
-                    y = Margin;
-                }
                 string text = WebUtility.HtmlDecode(Regex.Replace(m.Groups[2].Value, "<[^>]*>", ""));
-                gfx.DrawString(text, font, XBrushes.Black, new XPoint(Margin, y + font.GetHeight()));
-                y += lineHeight;
+                do
+                {
+                    if (gfx == null || y + lineHeight > gfx.PageSize.Height - Margin)
+                    {
+                        PdfPage page = document.AddPage();
+                        page.Size = pageSize;
+                        gfx = XGraphics.FromPdfPage(page);
+                        y = Margin;
+                    }
+                    int end = text.Length;
+                    while (end > 1 && gfx.MeasureString(text.Substring(0, end), font).Width > gfx.PageSize.Width - 2 * Margin)
+                    {
+                        int space = text.LastIndexOf(' ', end - 1);
+                        end = space > 0 ? space : end - 1;
+                    }
+                    gfx.DrawString(text.Substring(0, end), font, XBrushes.Black, new XPoint(Margin, y + font.GetHeight()));
+                    y += lineHeight;
+                    text = text.Substring(end).TrimStart(' ');
+                } while (text.Length > 0);
             }
             if (document.PageCount == 0)
                 document.AddPage().Size = pageSize;

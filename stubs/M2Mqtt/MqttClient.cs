@@ -20,10 +20,6 @@ namespace uPLibrary.Networking.M2Mqtt
     {
         private readonly string host;
         private readonly int port;
-        private readonly bool secure;
-        private readonly X509Certificate clientCert;
-        private readonly RemoteCertificateValidationCallback validationCallback;
-        private readonly LocalCertificateSelectionCallback selectionCallback;
         private readonly object writeLock = new object();
         private TcpClient tcp;
         private Stream stream;
@@ -41,16 +37,11 @@ namespace uPLibrary.Networking.M2Mqtt
         {
             host = brokerHostName;
             port = brokerPort;
-            this.secure = secure;
-            validationCallback = userCertificateValidationCallback;
-            selectionCallback = userCertificateSelectionCallback;
         }
 
         public MqttClient(string brokerHostName, int brokerPort, bool secure, X509Certificate caCert, X509Certificate clientCert, MqttSslProtocols sslProtocol)
-            : this(brokerHostName, brokerPort, secure, sslProtocol, caCert == null ? null : (RemoteCertificateValidationCallback)((s, cert, chain, errors) =>
-                errors == SslPolicyErrors.None || chain.ChainElements[chain.ChainElements.Count - 1].Certificate.GetCertHashString() == caCert.GetCertHashString()), null)
+            : this(brokerHostName, brokerPort, secure, sslProtocol, null, null)
         {
-            this.clientCert = clientCert;
         }
 
         public bool IsConnected { get { return connected; } }
@@ -58,14 +49,9 @@ namespace uPLibrary.Networking.M2Mqtt
         // Opens the connection and waits for the broker's CONNACK; returns its return code (0 = accepted)
         public byte Connect(string clientId)
         {
+            Close();
             tcp = new TcpClient(host, port);
             stream = tcp.GetStream();
-            if (secure)
-            {
-                SslStream ssl = new SslStream(stream, false, validationCallback, selectionCallback);
-                ssl.AuthenticateAsClient(host, clientCert == null ? null : new X509CertificateCollection { clientCert }, System.Security.Authentication.SslProtocols.None, false);
-                stream = ssl;
-            }
             // protocol name "MQTT", level 4, clean session, no keep alive
             Send(0x10, MqttPacket.Concat(MqttPacket.String("MQTT"), new byte[] { 4, 0x02, 0, 0 }, MqttPacket.String(clientId)));
             tcp.ReceiveTimeout = 10000;
@@ -74,24 +60,27 @@ namespace uPLibrary.Networking.M2Mqtt
                 throw new IOException("The broker did not answer CONNACK");
             tcp.ReceiveTimeout = 0;
             connected = connack[1] == 0;
+            TcpClient link = tcp;
             if (connected)
-                new Thread(ReadLoop) { IsBackground = true }.Start();
+                new Thread(() => ReadLoop(link)) { IsBackground = true }.Start();
             else
-                tcp.Close();
+                Close();
             return connack[1];
         }
 
+        // Closes quietly when there is no live connection
         public void Disconnect()
         {
-            connected = false;
-            try
-            {
+            if (connected)
                 Send(0xE0, new byte[0]);
-            }
-            finally
-            {
+            Close();
+        }
+
+        private void Close()
+        {
+            connected = false;
+            if (tcp != null)
                 tcp.Close();
-            }
         }
 
         public ushort Publish(string topic, byte[] message, byte qosLevel, bool retain)
@@ -121,18 +110,26 @@ namespace uPLibrary.Networking.M2Mqtt
         {
             lock (writeLock)
             {
-                MqttPacket.Write(stream, header, body);
+                try
+                {
+                    MqttPacket.Write(stream, header, body);
+                }
+                catch (Exception)
+                {
+                    // a broken link: not connected any more, so that the caller connects again
+                    Close();
+                }
             }
         }
 
-        private void ReadLoop()
+        private void ReadLoop(TcpClient link)
         {
             try
             {
                 while (connected)
                 {
                     byte[] body;
-                    int header = MqttPacket.Read(stream, out body);
+                    int header = MqttPacket.Read(link.GetStream(), out body);
                     int type = header >> 4;
                     if (type == 3)
                     {
@@ -155,7 +152,10 @@ namespace uPLibrary.Networking.M2Mqtt
             catch (Exception)
             {
             }
-            connected = false;
+            if (link == tcp)
+                Close();
+            else
+                link.Close();
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for Microsoft WSE 3.0's message security (Microsoft.Web.Services3.Security): SendSecurityFilter writes
 // a WS-Security header (timestamp, the X.509 tokens and an XML signature made with the token's private key over
 // the body, the addressing headers and the timestamp); ReceiveSecurityFilter reads it back into a Security,
-// checking each signature, and hands it to ValidateMessageSecurity.
+// checking each signature, that its signer is trusted and that it has not expired, and hands it to
+// ValidateMessageSecurity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -144,6 +145,10 @@ namespace Microsoft.Web.Services3.Security
                     if (tokenReference == null || !tokens.TryGetValue(tokenReference.GetAttribute("URI").TrimStart('#'), out token)
                         || !signed.CheckSignature(token.Certificate.PublicKey.Key))
                         throw new SecurityFault("The message signature is not valid");
+                    X509Chain chain = new X509Chain();
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    if (!chain.Build(token.Certificate))
+                        throw new SecurityFault("The signer's certificate is not trusted");
 
                     SignatureOptions covered = SignatureOptions.IncludeNone;
                     foreach (Reference reference in signed.SignedInfo.References)
@@ -155,6 +160,9 @@ namespace Microsoft.Web.Services3.Security
                     }
                     security.Elements.Add(new MessageSignature(token) { SignatureOptions = covered });
                 }
+                XmlElement expires = (XmlElement)header.GetElementsByTagName("Expires", WsSecurity.Wsu)[0];
+                if (expires != null && XmlConvert.ToDateTime(expires.InnerText, XmlDateTimeSerializationMode.Utc) < DateTime.UtcNow)
+                    throw new SecurityFault("The message has expired");
             }
             ValidateMessageSecurity(envelope, security);
             return SoapFilterResult.Continue;

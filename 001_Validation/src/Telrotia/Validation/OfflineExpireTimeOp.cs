@@ -28,6 +28,7 @@ namespace Telrotia.Validation {
                 offlineToleranceResponse response = new ConsumablesService().offlineTolerance(new offlineToleranceRequest { licenseId = licenseId });
                 checkRemoteError(response.errorCode, response.errorText);
                 OfflineTracker.GetInstance().SetOfflineMinutes(response.allowedOffline);
+                OfflineTracker.GetInstance().SetSyncAllowed(false);
             });
         }
     }

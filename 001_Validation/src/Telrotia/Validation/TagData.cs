@@ -43,7 +43,7 @@ namespace Telrotia.Validation {
         public int MaterialColor2;
         public int CurrentUsage;
 
-        /// <summary>タグのメモリを解読してタグ一覧に追加します。</summary>
+        /// <summary>タグのメモリを解読してタグ一覧に追加します（同じ名前のタグは置き換えます）。</summary>
         /// <exception cref="TagException">フォーマットまたはデータが不正な場合（InvalidTagFormat）</exception>
         public static TagData AddTag(string id, byte[] udi, byte[] format, byte[] rawData, string key) {
             int usageLength = (format == null || format.Length < FormatBlockLength) ? -1 : GetUsageDataLength(format[0]);
@@ -82,6 +82,7 @@ namespace Telrotia.Validation {
                 CurrentMaterial2 = format[0] == 2 ? u.ReadSingle() : 0
             };
             lock(tags) {
+                tags.RemoveAll(t => t.IdString == id);
                 tags.Add(tag);
             }
             return tag;

@@ -53,7 +53,7 @@ namespace Telrotia.Validation {
             return code == TagException.ErrorCode.NoError;
         }
 
-        // サーバーを呼び出します。サーバーのerrorCodeとWebExceptionをErrorCodeに変換します。
+        // サーバーを呼び出します。サーバーのerrorCode、WebExceptionとSoapExceptionをErrorCodeに変換します。
         protected TagException.ErrorCode callServer(Action call) {
             Logger.TheLogger.LogWriteLine("[" + className() + "]:");
             try {
@@ -68,7 +68,7 @@ namespace Telrotia.Validation {
             } catch(System.Web.Services.Protocols.SoapException e) {
                 // 署名のない応答などはSignatureValidationFilterが拒みます
                 Logger.TheLogger.LogWriteLine(string.Format("	FAILED.  [SoapException]:{0}", e.Message));
-                throw;
+                return TagException.ErrorCode.InvalidTime;
             }
         }
 
