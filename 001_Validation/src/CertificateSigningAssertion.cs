@@ -12,12 +12,4 @@ internal sealed class CertificateSigningAssertion : SecurityPolicyAssertion {
     public override SoapFilter CreateClientInputFilter(FilterCreationContext context) {
         return new SignatureValidationFilter(this);
     }
-
-    public override SoapFilter CreateServiceInputFilter(FilterCreationContext context) {
-        return null;
-    }
-
-    public override SoapFilter CreateServiceOutputFilter(FilterCreationContext context) {
-        return null;
-    }
 }

@@ -191,8 +191,6 @@ namespace Microsoft.Web.Services3.Design
     {
         public abstract SoapFilter CreateClientInputFilter(FilterCreationContext context);
         public abstract SoapFilter CreateClientOutputFilter(FilterCreationContext context);
-        public abstract SoapFilter CreateServiceInputFilter(FilterCreationContext context);
-        public abstract SoapFilter CreateServiceOutputFilter(FilterCreationContext context);
     }
 
     public abstract class SecurityPolicyAssertion : PolicyAssertion

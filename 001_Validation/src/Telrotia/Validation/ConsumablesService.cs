@@ -241,18 +241,8 @@ namespace Telrotia.Validation {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class availableMaterialCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
-        internal availableMaterialCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+        internal availableMaterialCompletedEventArgs(System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public availableMaterialResponse Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((availableMaterialResponse)(this.results[0]));
-            }
         }
     }
 
@@ -291,18 +281,8 @@ namespace Telrotia.Validation {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class notifyEventCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
-        internal notifyEventCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+        internal notifyEventCompletedEventArgs(System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public notifyEventResponse Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((notifyEventResponse)(this.results[0]));
-            }
         }
     }
 
@@ -311,18 +291,8 @@ namespace Telrotia.Validation {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class offlineToleranceCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
-        internal offlineToleranceCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+        internal offlineToleranceCompletedEventArgs(System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public offlineToleranceResponse Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((offlineToleranceResponse)(this.results[0]));
-            }
         }
     }
 
@@ -331,18 +301,8 @@ namespace Telrotia.Validation {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class printProcessPermissionCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
-        internal printProcessPermissionCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+        internal printProcessPermissionCompletedEventArgs(System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public printProcessPermissionResponse Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((printProcessPermissionResponse)(this.results[0]));
-            }
         }
     }
 
@@ -351,18 +311,8 @@ namespace Telrotia.Validation {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class printProcessUpdateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
-        internal printProcessUpdateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+        internal printProcessUpdateCompletedEventArgs(System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public printProcessUpdateResponse Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((printProcessUpdateResponse)(this.results[0]));
-            }
         }
     }
 
