@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using TELROTIA.Validation.Servicies;
@@ -53,6 +56,7 @@ namespace Telrotia.Tests
                 Assert.Contains("\"Material\":\"ABS\"", second);
                 Assert.True(File.Exists(p.In("monitor", "active", "2_part.stl")));
                 Assert.True(File.Exists(p.In("monitor", "active", "2_part.telrotiaPrintRequest")));
+                Assert.Equal("null", p.Get("RemotePrintFileRequest?filePath=" + Uri.EscapeDataString(p.In("missing.stl")) + "&material=PLA&deleteOnEnd=false"));
             }
         }
 
@@ -106,12 +110,13 @@ namespace Telrotia.Tests
                 dir = p.Dir;
                 File.WriteAllText(p.In("a.stl"), "a");
                 File.WriteAllText(p.In("b.stl"), "b");
+                File.WriteAllText(p.In("c.stl"), "c");
                 p.Drop("r1.telrotiaPrintRequest", "<PrintRequest><FilePath value=\"" + p.In("a.stl") +
                     "\"/><Material value=\"PLA\"/><DeleteOnEnd value=\"true\"/></PrintRequest>");
                 Assert.True(Helpers.WaitFor(() => p.Service.PrintFileQuery(1) != null));
-                p.Drop("r2.printRequest", "<PrintRequest><Files><File><Path>" + p.In("b.stl") +
-                    "</Path><Material>ABS</Material></File></Files></PrintRequest>");
-                Assert.True(Helpers.WaitFor(() => p.Service.PrintFileQuery(2) != null));
+                p.Drop("r2.printRequest", "<PrintRequest><Files><File><Path>" + p.In("b.stl") + "</Path><Material>ABS</Material></File>" +
+                    "<File><Path>" + p.In("c.stl") + "</Path><Material>PETG</Material></File></Files></PrintRequest>");
+                Assert.True(Helpers.WaitFor(() => p.Service.PrintFileQuery(3) != null));
 
                 Assert.True(p.Service.PrintFileQuery(1).DeleteOnEnd);
                 Assert.Equal(p.In("monitor", "active", "1_a.stl"), p.Service.PrintFileQuery(1).FilePath);
@@ -120,7 +125,7 @@ namespace Telrotia.Tests
             }
             using (Printer p = new Printer(dir))
             {
-                Assert.True(Helpers.WaitFor(() => p.Service.PrintFileQueryAll().Count == 2));
+                Assert.True(Helpers.WaitFor(() => p.Service.PrintFileQueryAll().Count == 3));
                 PrintFileStatus telrotia = p.Service.PrintFileQuery(1), exocad = p.Service.PrintFileQuery(2);
                 Assert.IsType<TelrotiaPrintFileStatus>(telrotia);
                 Assert.Equal("PLA", telrotia.Material);
@@ -128,8 +133,38 @@ namespace Telrotia.Tests
                 Assert.IsType<ExocadPrintFileStatus>(exocad);
                 Assert.Equal("ABS", exocad.Material);
                 Assert.Equal(p.In("monitor", "active", "2_b.stl"), exocad.FilePath);
-                Assert.Equal(3, p.Service.RemotePrintFileRequest(p.In("a.stl"), "PLA", false).Id);
+                Assert.Equal(p.In("monitor", "active", "3_c.stl"), p.Service.PrintFileQuery(3).FilePath);
+                Assert.Equal(4, p.Service.RemotePrintFileRequest(p.In("a.stl"), "PLA", false).Id);
             }
+
+            // request files that arrive together at the host each get an id of their own
+            int port = Helpers.FreePort();
+            using (Program host = new Program("PrinterHost", new Dictionary<string, string> { { "WebPort", port.ToString() }, { "MqttHost", "" }, { "PingHost", "nohost.invalid" } }))
+            {
+                host.Next(l => l.StartsWith("started"));
+                string[] materials = { "PLA", "ABS", "PETG" };
+                File.WriteAllBytes(Path.Combine(host.Dir, "d.stl"), new byte[1 << 22]);
+                foreach (string m in materials)
+                    File.WriteAllText(Path.Combine(host.Dir, m), "<PrintRequest><FilePath value=\"" + Path.Combine(host.Dir, "d.stl") + "\"/><Material value=\"" + m + "\"/></PrintRequest>");
+                foreach (string m in materials)
+                    File.Move(Path.Combine(host.Dir, m), Path.Combine(host.Dir, "monitor", m + ".telrotiaPrintRequest"));
+                Assert.True(Helpers.WaitFor(() => Directory.GetFiles(Path.Combine(host.Dir, "monitor")).Length == 0));
+                string all = new WebClient().DownloadString("http://localhost:" + port + "/PrintFileQueryAll");
+                Assert.All(new[] { "\"Id\":1,", "\"Id\":2,", "\"Id\":3," }, id => Assert.Contains(id, all));
+                Assert.True(host.Quit());
+            }
+
+            // a queue whose monitor folder changes no longer takes requests from the old one
+            PrintQueueManager queue = new PrintQueueManager { MonitorPath = Path.Combine(dir, "old") };
+            queue.MonitorPath = Path.Combine(dir, "new");
+            foreach (string folder in new[] { "old", "new" })
+            {
+                File.WriteAllText(Path.Combine(dir, "r"), "<PrintRequest><FilePath value=\"" + Path.Combine(dir, "a.stl") + "\"/></PrintRequest>");
+                File.Move(Path.Combine(dir, "r"), Path.Combine(dir, folder, "r.telrotiaPrintRequest"));
+            }
+            Assert.True(Helpers.WaitFor(() => queue.GetAllResponses().Count > 0));
+            Thread.Sleep(1000);
+            Assert.Single(queue.GetAllResponses());
         }
 
         [Fact]
@@ -235,6 +270,9 @@ namespace Telrotia.Tests
 
             using (Printer p = new Printer(mqttPort: broker.Port, serial: serial))
             {
+                // a colour that leaves the machine's status unknown: the rest of the print status is published all the same
+                p.Stats("#0000FF");
+                Assert.True(published("ProcessStatus", "2"));
                 p.Stats("#00FFFF");
                 Directory.CreateDirectory(p.In("Configurazioni", "Macro", "Strategie", "M1", "PLA"));
                 File.WriteAllText(p.In("repository", "part.stl"), "solid");
@@ -267,6 +305,19 @@ namespace Telrotia.Tests
                 Assert.True(published("LastPrint/FileName", "part.stl"));
             }
             client.Disconnect();
+
+            // a broker that does not answer yet: the publisher and one subscriber connect, not a subscriber every second
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            int connections = 0;
+            using (Printer p = new Printer(mqttPort: ((IPEndPoint)silent.LocalEndpoint).Port, serial: serial))
+            {
+                p.Stats("#00FFFF");
+                for (DateTime end = DateTime.Now.AddSeconds(4); DateTime.Now < end; Thread.Sleep(100))
+                    for (; silent.Pending(); connections++) silent.AcceptTcpClient();
+            }
+            silent.Stop();
+            Assert.Equal(2, connections);
         }
     }
 }

@@ -299,7 +299,7 @@ namespace Telrotia.Tests
             }
             string[] lines = File.ReadAllLines(log);
             Assert.InRange(lines.Length, 8 * 1024, 8 * 1024 + 100);
-            Assert.Equal("line 0", lines[0]);
+            Assert.Equal("line 16999", lines.Last(l => l.StartsWith("line ")));
         }
 
         [Fact]

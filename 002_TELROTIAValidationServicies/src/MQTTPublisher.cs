@@ -286,25 +286,31 @@ namespace TELROTIA.Validation.Servicies
 
                 if (publisher.IsConnected == true)
                 {
-                    //published periodically
-                    if (DateTime.Now - lastMqqtPublishFast > maxRefreshTimeFast && DataChanged)
+                    try
                     {
-                        publishPrintStatus();
-                        lastMqqtPublishFast = DateTime.Now;                       
-                        DataChanged = false;
-                    }
+                        //published periodically
+                        if (DateTime.Now - lastMqqtPublishFast > maxRefreshTimeFast && DataChanged)
+                        {
+                            DataChanged = false;
+                            publishPrintStatus();
+                            lastMqqtPublishFast = DateTime.Now;                       
+                        }
 
-                    if (DateTime.Now - lastMqqtPublishSlow > maxRefreshTimeSlow && DataChangedSlow)
-                    {
-                        publishMachineStatus();
-                        lastMqqtPublishSlow = DateTime.Now;
-                        DataChangedSlow = false;
-                    }
+                        if (DateTime.Now - lastMqqtPublishSlow > maxRefreshTimeSlow && DataChangedSlow)
+                        {
+                            DataChangedSlow = false;
+                            publishMachineStatus();
+                            lastMqqtPublishSlow = DateTime.Now;
+                        }
 
-                    if (LogChanged)
+                        if (LogChanged)
+                        {
+                            LogChanged = false;
+                            publishLog();
+                        }
+                    }
+                    catch (Exception)
                     {
-                        publishLog();
-                        LogChanged = false;
                     }
                 }
 
@@ -355,7 +361,7 @@ namespace TELROTIA.Validation.Servicies
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/{2}", this.TagPrefix, serialNumber, "Status");
-            tagValue = string.Format("{0}", (int)actualMachineStatus.Status);
+            tagValue = string.Format("{0}", (int)actualMachineStatus.Status.GetValueOrDefault());
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             //Print Status Data

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 
@@ -19,7 +20,10 @@ namespace TELROTIA.Validation.Servicies
         private string monitorPath;
         private bool _deleteOnEndDefualt;
 
-        FileSystemWatcher watcher;
+        List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
+
+        // Una petición a la vez: el Id incremental y la lista de peticiones
+        SemaphoreSlim queueLock = new SemaphoreSlim(1, 1);
 
         public bool DeleteOnEndDefault
         {
@@ -51,11 +55,13 @@ namespace TELROTIA.Validation.Servicies
                     catch (Exception) { }
                 }
 
-                // Desconecta el monitor del de ficheros
-                if (watcher != null)
+                // Desconecta los monitores de ficheros
+                foreach (FileSystemWatcher watcher in watchers)
                 {
                     watcher.Created -= OnFileAdded;
+                    watcher.Dispose();
                 }
+                watchers.Clear();
 
                 try
                 {
@@ -65,12 +71,13 @@ namespace TELROTIA.Validation.Servicies
                     {
                         foreach (string ext in acceptedExtensions)
                         {
-                            watcher = new FileSystemWatcher();
+                            FileSystemWatcher watcher = new FileSystemWatcher();
                             watcher.Path = monitorPath;
                             watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
                             watcher.Filter = "*" + ext;
                             watcher.Created += OnFileAdded;
                             watcher.EnableRaisingEvents = true;
+                            watchers.Add(watcher);
                         }
 
                         // Procesa todos los ficheros que pueda haber en la carpeta
@@ -112,6 +119,8 @@ namespace TELROTIA.Validation.Servicies
         {
             try
             {
+                await queueLock.WaitAsync();
+
                 // Esperamos hasta que el fichero se haya terminado de copiar en cuyo caso            
                 // tendra el monitor abierto en exclusiva
                 int i = 0;
@@ -151,6 +160,7 @@ namespace TELROTIA.Validation.Servicies
                 if (parser != null)
                 {
                     List<PrintFileStatus> list = parser.Parse(filePath);
+                    bool queued = false;
 
                     foreach (PrintFileStatus req in list)
                     {
@@ -159,6 +169,9 @@ namespace TELROTIA.Validation.Servicies
                         {
                             string idxStr = String.Format("{0}{1}_", Path.DirectorySeparatorChar, assignedId);
                             req.FilePath = req.FilePath.Replace(idxStr, Path.DirectorySeparatorChar.ToString());
+
+                            // Cada fichero de petición en "active" recupera solo la petición de su propio fichero
+                            if (Path.GetFileNameWithoutExtension(filePath) != assignedId + "_" + Path.GetFileNameWithoutExtension(req.FilePath)) continue;
                         }
 
                         // El fichero que llega es localmente -- por ahora
@@ -168,12 +181,19 @@ namespace TELROTIA.Validation.Servicies
 
                         req.Id = assignedId;
 
-                        await manageNewRequest(filePath, req, restoring, true);
+                        queued |= await manageNewRequest(filePath, req, restoring, true);
                     }
+
+                    // Con todas las peticiones del fichero en cola, borra el fichero de petición
+                    if (queued && !restoring) File.Delete(filePath);
                 }
             }
             catch (Exception) 
             {
+            }
+            finally
+            {
+                queueLock.Release();
             }
         }
 
@@ -181,6 +201,8 @@ namespace TELROTIA.Validation.Servicies
         {
             try
             {
+                await queueLock.WaitAsync();
+
                 PrintFileStatus item = new TelrotiaPrintFileStatus(req);
 
                 // El fichero que llega es localmente -- por ahora
@@ -188,7 +210,7 @@ namespace TELROTIA.Validation.Servicies
 
                 item.Status = ProcessStatus.Queued;
 
-                await manageNewRequest("", item, false, false);
+                if (!await manageNewRequest("", item, false, false)) return null;
 
                 // Guarda la información de la print request en un fichero para poder
                 // sobrevivir caidas del programa
@@ -200,6 +222,10 @@ namespace TELROTIA.Validation.Servicies
             catch (Exception)
             {
                 return null;
+            }
+            finally
+            {
+                queueLock.Release();
             }
         }
 
@@ -236,7 +262,6 @@ namespace TELROTIA.Validation.Servicies
                     if (copyRequestFile)
                     {
                         await Task.Run(() => File.Copy(requestFile, localReqFile, true));
-                        File.Delete(requestFile);
                     }
                 }
             }

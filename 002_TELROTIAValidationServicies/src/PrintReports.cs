@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Xml;
 
@@ -41,11 +42,11 @@ namespace TELROTIA.Validation.Servicies
             {
                 string htmlText =
                     "<body>\n" +
-                    String.Format("<h1>{0}</h1>\n", ms.MachineModel) +
-                    String.Format("<h2>{0}</h2>\n", ms.MachineSerialNumber) +
+                    String.Format("<h1>{0}</h1>\n", WebUtility.HtmlEncode(ms.MachineModel)) +
+                    String.Format("<h2>{0}</h2>\n", WebUtility.HtmlEncode(ms.MachineSerialNumber)) +
 
-                    String.Format("<h2>File: {0}</h2>\n", s.FileName) +
-                    String.Format("<h2>Material: {0}</h2>\n", s.Material) +
+                    String.Format("<h2>File: {0}</h2>\n", WebUtility.HtmlEncode(s.FileName)) +
+                    String.Format("<h2>Material: {0}</h2>\n", WebUtility.HtmlEncode(s.Material)) +
                     String.Format("<p>Custom strategy: {0}</p>\n", s.CustomStrategy) +
                     String.Format("<p>Total layers: {0}</p>\n", s.TotalLayers) +
                     String.Format("<p>Used material: {0}</p>\n", s.UsedMaterial.GetValueOrDefault().ToString("F")) +

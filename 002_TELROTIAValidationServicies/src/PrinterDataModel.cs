@@ -104,6 +104,7 @@ namespace TELROTIA.Validation.Servicies
         {
             MachineModel = s.MachineModel;
             MachineSerialNumber = s.MachineSerialNumber;
+            MachineName = s.MachineName;
             CoverStatus = s.CoverStatus;
             LaserStatus = s.LaserStatus;
             Status = s.Status;

@@ -508,6 +508,9 @@ namespace TELROTIA.Validation.Servicies
 
         void initializeMqttSubscriber(string serialNumber)
         {
+            // Un solo tentativo di connessione alla volta
+            if (mqttConnectionHandler != null && mqttConnectionHandler.IsAlive)
+                return;
             mqttConnectionHandler = new Thread(tryConnectMqtt);
             mqttConnectionHandler.Start(serialNumber);
         }
@@ -570,6 +573,8 @@ namespace TELROTIA.Validation.Servicies
                 publisher.StopPublish = true;
 
             stopStatsFileMonitor = true;
+            if (_mqttSubscriber != null && _mqttSubscriber.IsConnected)
+                _mqttSubscriber.Disconnect();
         }
 
         private MachineStatus actualMachineStatus = new MachineStatus();
@@ -671,9 +676,12 @@ namespace TELROTIA.Validation.Servicies
 
         public void EndPrint(int id, TimeSpan elapsedTime)
         {
-            foreach(IPrintReport rep in reports)
+            lock (syncObj)
             {
-                rep.PrintReport(ReportPath, actualPrintStatus, actualMachineStatus);
+                foreach(IPrintReport rep in reports)
+                {
+                    rep.PrintReport(ReportPath, actualPrintStatus, actualMachineStatus);
+                }
             }
 
             if (publisher != null)

@@ -168,7 +168,11 @@ namespace Telrotia.Validation
 				if (GetUdiBlock() != IntPtr.Zero)
 				{
 					GetUdiBlockData rGetUdiBlockDataOperation = new GetUdiBlockData();
-					rGetUdiBlockDataOperation.execute(ref a);
+					TagException.ErrorCode rErrorCode = rGetUdiBlockDataOperation.execute(ref a);
+					if (rErrorCode != TagException.ErrorCode.None)
+					{
+						throw new ArgumentException("execute() returns ErrorCode other than None.");
+					}
 					// UDI領域から機器IDを取得する。
 					rGetUdiBlockDataOperation.ki();
 					int rLength = rGetUdiBlockDataOperation.kj();

@@ -45,7 +45,7 @@ namespace Telrotia.Validation {
                 if(linecount > (8 * 1024 * 2)) {
                     string tmpfilename = Path.GetTempFileName();
                     string[] tmpline = File.ReadAllLines(path);
-                    tmpline = ValidationCache.SubArray<string>(tmpline, 0, 8 * 1024);
+                    tmpline = ValidationCache.SubArray<string>(tmpline, tmpline.Length - 8 * 1024, 8 * 1024);
                     File.WriteAllLines(tmpfilename, tmpline);
                     File.Delete(path);
                     File.Move(tmpfilename, path);

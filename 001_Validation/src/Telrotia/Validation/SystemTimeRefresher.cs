@@ -20,10 +20,12 @@ namespace Telrotia.Validation {
                     wYear = (short)now.Year, wMonth = (short)now.Month, wDayOfWeek = (short)now.DayOfWeek, wDay = (short)now.Day,
                     wHour = (short)now.Hour, wMinute = (short)now.Minute, wSecond = (short)now.Second, wMilliseconds = (short)now.Millisecond
                 };
-                SetSystemTime(ref time);
+                if(!SetSystemTime(ref time)) {
+                    throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                }
                 Logger.TheLogger.LogWriteLine("SyncDateTime: " + now.ToString("o"));
             } catch(Exception e) {
-                // システムコールが使えない（Windows以外）か、サーバーに届かない場合は時計をそのままにします
+                // システムコールが使えない（Windows以外）か失敗した場合、またはサーバーに届かない場合は時計をそのままにします
                 Logger.TheLogger.LogWriteLine("SyncDateTime: the clock is left as it is. " + e.GetType().Name + ": " + e.Message);
             }
         }

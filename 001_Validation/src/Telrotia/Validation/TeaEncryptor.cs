@@ -138,7 +138,7 @@ namespace Telrotia.Validation
             int j = 0;
             int pos = 24;
             int toi = start;
-            to[toi] = 0;
+            if (toi < to.Length) to[toi] = 0;
             while (j < from.Length)
             {
                 to[toi] |= (from[j] & 0xff) << pos;
