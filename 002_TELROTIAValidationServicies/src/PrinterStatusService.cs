@@ -573,7 +573,7 @@ namespace TELROTIA.Validation.Servicies
                 publisher.StopPublish = true;
 
             stopStatsFileMonitor = true;
-            if (_mqttSubscriber != null && _mqttSubscriber.IsConnected)
+            if (_mqttSubscriber != null)
                 _mqttSubscriber.Disconnect();
         }
 
