@@ -168,7 +168,7 @@ namespace Telrotia.Tests
         }
 
         [Fact]
-        public void StartAndEndOfAPrintRunTheRequestThenTakeItOutAndWriteTheReports()
+        public void StartAndEndOfAPrintRunTheRequestThenMarkItDoneAndWriteTheReports()
         {
             using (Printer p = new Printer())
             {
@@ -181,7 +181,7 @@ namespace Telrotia.Tests
                 Assert.Equal(ProcessStatus.Running, p.Service.PrintFileQuery(id).Status);
                 p.Service.EndPrint(id, TimeSpan.FromSeconds(60));
 
-                Assert.Null(p.Service.PrintFileQuery(id));
+                Assert.Equal(ProcessStatus.Done, p.Service.PrintFileQuery(id).Status);
                 Assert.Empty(Directory.GetFiles(p.In("monitor", "active")));
                 string xml = File.ReadAllText(Directory.GetFiles(p.In("reports"), "*_part.stl.xml").Single());
                 Assert.Contains("<serial_number>SN1</serial_number>", xml);

@@ -394,7 +394,7 @@ namespace TELROTIA.Validation.Servicies
                 DeletePrintFile(req.Id);
             }
 
-            requests.RemoveAll(x => x.Status == ProcessStatus.Running);
+            requests.Where(x => x.Status == ProcessStatus.Running).ToList().ForEach(x => x.Status = ProcessStatus.Done);
         }
 
 

@@ -64,7 +64,7 @@ namespace TELROTIA.Validation.Servicies
         private bool stopStatsFileMonitor { get { lock (syncObj) { return _stopStatsFileMonitor; } } set { lock (syncObj) { _stopStatsFileMonitor = value; } } }
 
         public string StatsFilePath { get { lock (syncObj) { return statsFilePath; } } set { lock (syncObj) {
-                    statsFilePath = value;
+                    statsFilePath = value; }
                     if (statsFileMonitor != null)
                     {
                         stopStatsFileMonitor = true;
@@ -77,7 +77,7 @@ namespace TELROTIA.Validation.Servicies
                     stopStatsFileMonitor = false;
                     statsFileMonitor = new Thread(MonitorStatsFile);
                     statsFileMonitor.Start();
-                } } }
+                } }
         
         private void MonitorStatsFile()
         {
