@@ -23,7 +23,7 @@ internal sealed class CertificateSigningFilter : global::Microsoft.Web.Services3
 
     private string GetPrivateKeyXml()
     {
-        return AppState.wr().eb();
+        return AppState.GetInstance().DevicePrivateKeyXml();
     }
     
     public static void ResetCertificateCache()
@@ -55,7 +55,7 @@ internal sealed class CertificateSigningFilter : global::Microsoft.Web.Services3
                 rsa.FromXmlString(GetPrivateKeyXml());
 
                 WebClient client = new WebClient();
-                Byte[] rawCert = client.DownloadData(StringDecoder.en(-1984859723));
+                Byte[] rawCert = client.DownloadData(StringDecoder.Decode(-1984859723));
                 certificate = new X509Certificate2(rawCert);
                 certificate = certificate.CopyWithPrivateKey(rsa);
             }

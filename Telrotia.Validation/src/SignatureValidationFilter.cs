@@ -36,7 +36,7 @@ internal sealed class SignatureValidationFilter : global::Microsoft.Web.Services
         }
         if ((signed == false)) {
             if ((this.signatureRequired == true)) {
-                throw new global::Microsoft.Web.Services3.Security.SecurityFault(StringDecoder.en(-1984859653));
+                throw new global::Microsoft.Web.Services3.Security.SecurityFault(StringDecoder.Decode(-1984859653));
             }
         }
     }

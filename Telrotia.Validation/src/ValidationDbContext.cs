@@ -11,11 +11,11 @@ internal sealed class ValidationDbContext : global::Microsoft.EntityFrameworkCor
         System.UriBuilder uri = new System.UriBuilder(codeBase);
         string path = System.Uri.UnescapeDataString(uri.Path);
         string directory = System.IO.Path.GetDirectoryName(path);
-        dataDirectory = (directory + StringDecoder.en(-1984860038));
+        dataDirectory = (directory + StringDecoder.Decode(-1984860038));
         if ((System.IO.Directory.Exists(dataDirectory) == false)) {
             System.IO.Directory.CreateDirectory(dataDirectory);
         }
-        string connectionString = (StringDecoder.en(-1984860148) + (dataDirectory + (StringDecoder.en(-1984860129) + AppState.wr().dy())));
+        string connectionString = (StringDecoder.Decode(-1984860148) + (dataDirectory + (StringDecoder.Decode(-1984860129) + AppState.GetInstance().DatabaseFile())));
         global::Microsoft.EntityFrameworkCore.SqliteDbContextOptionsBuilderExtensions.UseSqlite(optionsBuilder, connectionString, ((global::System.Action<global::Microsoft.EntityFrameworkCore.Infrastructure.SqliteDbContextOptionsBuilder>)(null)));
     }
 

@@ -174,8 +174,8 @@ namespace Telrotia.Validation
 						throw new ArgumentException("execute() returns ErrorCode other than None.");
 					}
 					// UDI領域から機器IDを取得する。
-					rGetUdiBlockDataOperation.ki();
-					int rLength = rGetUdiBlockDataOperation.kj();
+					rGetUdiBlockDataOperation.GetAddress();
+					int rLength = rGetUdiBlockDataOperation.GetLength();
 					rUdiByteArray = new byte[rLength];
 					Marshal.Copy(GetUdiBlock(), rUdiByteArray, 0, rLength);
 

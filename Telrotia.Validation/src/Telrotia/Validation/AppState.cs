@@ -14,10 +14,6 @@ namespace Telrotia.Validation {
             return instance;
         }
 
-        public static AppState wr() {
-            return instance;
-        }
-
         internal string Setting(string key) {
             return settings[key];
         }
@@ -36,12 +32,12 @@ namespace Telrotia.Validation {
         }
 
         // DBのファイル名
-        public string dy() {
+        public string DatabaseFile() {
             return Setting("DatabaseFile");
         }
 
         // 装置の秘密鍵（RSAKeyValueのXML）
-        public string eb() {
+        public string DevicePrivateKeyXml() {
             return File.ReadAllText(Setting("DevicePrivateKeyFile"));
         }
 
@@ -53,7 +49,7 @@ namespace Telrotia.Validation {
 
     /// <summary>コードの中の文字列を番号から返します。</summary>
     internal static class StringDecoder {
-        public static string en(int id) {
+        public static string Decode(int id) {
             switch(id) {
                 case -1984860038: return Path.DirectorySeparatorChar + "Data";        // DBのフォルダー
                 case -1984860148: return "Data Source=";                                 // 接続文字列の始め

@@ -167,12 +167,12 @@ namespace Telrotia.Validation {
         }
 
         // UDIブロックのアドレス
-        public int ki() {
+        public int GetAddress() {
             return m_address;
         }
 
         // UDIブロックの長さ
-        public int kj() {
+        public int GetLength() {
             return m_length;
         }
     }
