@@ -114,7 +114,7 @@ namespace Telrotia.Validation
 		
 		// 運用タグを追加する操作の逆シリアル化メソッドです。
 		// 未使用ですが、実装必須のため、残しています。
-		public override TagValidationOperation deserialize(string a)
+		public override TagValidationOperation deserialize(string data)
 		{
 			throw new NotSupportedException();
 		}
@@ -127,14 +127,14 @@ namespace Telrotia.Validation
 		}
 
 		// バリデーションの実行を担うオペレータの実力を行います。
-		public override TagException.ErrorCode execute(ref Tag a)
+		public override TagException.ErrorCode execute(ref Tag tag)
 		{
-			return executeOffLine(ref a);
+			return executeOffLine(ref tag);
 		}
 
 		// 運用タグを追加する操作の実行メソッドです（Webサービスモード向け）。
 		// 未使用ですが、実装必須のため、残しています。
-		public override TagException.ErrorCode executeOnLine(ref Tag a)
+		public override TagException.ErrorCode executeOnLine(ref Tag tag)
 		{
 			throw new NotSupportedException();
 		}
@@ -150,9 +150,9 @@ namespace Telrotia.Validation
 		/// </list>
 		/// <note>失敗時は、その時点でエラーを返す。</note>
 		/// </remarks>
-		/// <param name="a">Tagオブジェクトを表現する参照</param>
+		/// <param name="tag">Tagオブジェクトを表現する参照</param>
 		/// <returns>成功時はErrorCode.None、失敗時はその原因を表わすErrorCode値</returns>
-		public override TagException.ErrorCode executeOffLine(ref Tag a)
+		public override TagException.ErrorCode executeOffLine(ref Tag tag)
 		{
 			Logger.TheLogger.LogWriteLine("[AddTag]:");
 
@@ -168,7 +168,7 @@ namespace Telrotia.Validation
 				if (GetUdiBlock() != IntPtr.Zero)
 				{
 					GetUdiBlockData rGetUdiBlockDataOperation = new GetUdiBlockData();
-					TagException.ErrorCode rErrorCode = rGetUdiBlockDataOperation.execute(ref a);
+					TagException.ErrorCode rErrorCode = rGetUdiBlockDataOperation.execute(ref tag);
 					if (rErrorCode != TagException.ErrorCode.None)
 					{
 						throw new ArgumentException("execute() returns ErrorCode other than None.");
@@ -189,7 +189,7 @@ namespace Telrotia.Validation
 				if (GetFormatBlock() != IntPtr.Zero)
 				{
 					GetFormatBlockData rGetFormatBlockDataOperation = new GetFormatBlockData();
-					TagException.ErrorCode rErrorCode = rGetFormatBlockDataOperation.execute(ref a);
+					TagException.ErrorCode rErrorCode = rGetFormatBlockDataOperation.execute(ref tag);
 					if (rErrorCode != TagException.ErrorCode.None)
 					{
 						throw new ArgumentException("execute() returns ErrorCode other than None.");
@@ -215,7 +215,7 @@ namespace Telrotia.Validation
 					// 紐ついている。そこで、フォーマットは毎回取得する必要がある。
 					GetValidationAndUsageBlockData rGetValidationBlockDataOperation = new GetValidationAndUsageBlockData();
 					rGetValidationBlockDataOperation.format = rFormatByteArray;
-					TagException.ErrorCode rErrorCode = rGetValidationBlockDataOperation.execute(ref a);
+					TagException.ErrorCode rErrorCode = rGetValidationBlockDataOperation.execute(ref tag);
 					if (rErrorCode != TagException.ErrorCode.None)
 					{
 						throw new ArgumentException("execute() returns ErrorCode other than None.");

@@ -17,7 +17,7 @@ namespace Telrotia.Validation
 		
 		// 運用タグを削除する操作の逆シリアル化メソッドです。
 		// 未使用ですが、実装必須のため、残しています。
-		public override TagValidationOperation deserialize(string a)
+		public override TagValidationOperation deserialize(string data)
 		{
 			throw new System.NotSupportedException();
 		}
@@ -30,22 +30,22 @@ namespace Telrotia.Validation
 		}
 
 		// バリデーションの実行を担うオペレータの実力を行います。
-		public override TagException.ErrorCode execute(ref Tag a)
+		public override TagException.ErrorCode execute(ref Tag tag)
 		{
-			return executeOffLine(ref a);
+			return executeOffLine(ref tag);
 		}
 
 		// 運用タグを削除する操作の実行メソッドです（Webサービスモード向け）。
 		// 未使用ですが、実装必須のため、残しています。
-		public override TagException.ErrorCode executeOnLine(ref Tag a)
+		public override TagException.ErrorCode executeOnLine(ref Tag tag)
 		{
 			throw new System.NotSupportedException();
 		}
 
 		/// <summary>運用タグを削除する操作の実行を行います（Windowsサービスモード向け）。</summary>
-		/// <param name="a">Tagオブジェクトを表現する参照</param>
+		/// <param name="tag">Tagオブジェクトを表現する参照</param>
 		/// <returns>成功時はErrorCode.None、失敗時はその原因を表わすErrorCode値</returns>
-		public override TagException.ErrorCode executeOffLine(ref Tag a)
+		public override TagException.ErrorCode executeOffLine(ref Tag tag)
 		{
 			TagData.ClearTags();
 			return TagException.ErrorCode.None;

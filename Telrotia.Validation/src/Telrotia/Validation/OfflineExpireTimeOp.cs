@@ -14,16 +14,16 @@ namespace Telrotia.Validation {
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode execute(ref Tag a) {
+        public override TagException.ErrorCode execute(ref Tag tag) {
             throw new NotSupportedException();
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode executeOffLine(ref Tag a) {
+        public override TagException.ErrorCode executeOffLine(ref Tag tag) {
             throw new NotSupportedException();
         }
 
-        public override TagException.ErrorCode executeOnLine(ref Tag a) {
+        public override TagException.ErrorCode executeOnLine(ref Tag tag) {
             return callServer(() => {
                 offlineToleranceResponse response = new ConsumablesService().offlineTolerance(new offlineToleranceRequest { licenseId = licenseId });
                 checkRemoteError(response.errorCode, response.errorText);

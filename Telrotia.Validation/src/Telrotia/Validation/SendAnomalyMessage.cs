@@ -22,8 +22,8 @@ namespace Telrotia.Validation {
             return string.Format("{0};{1};{2}", anomalyType, remoteLicenseID, description);
         }
 
-        public override TagValidationOperation deserialize(string a) {
-            string[] parts = a.Split(new[] { ';' }, 3);
+        public override TagValidationOperation deserialize(string data) {
+            string[] parts = data.Split(new[] { ';' }, 3);
             anomalyType = int.Parse(parts[0]);
             remoteLicenseID = parts[1];
             description = parts[2];
@@ -31,16 +31,16 @@ namespace Telrotia.Validation {
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode execute(ref Tag a) {
+        public override TagException.ErrorCode execute(ref Tag tag) {
             throw new NotSupportedException();
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode executeOffLine(ref Tag a) {
+        public override TagException.ErrorCode executeOffLine(ref Tag tag) {
             throw new NotSupportedException();
         }
 
-        public override TagException.ErrorCode executeOnLine(ref Tag a) {
+        public override TagException.ErrorCode executeOnLine(ref Tag tag) {
             return callServer(() => {
                 notifyEventResponse response = new ConsumablesService().notifyEvent(
                     new notifyEventRequest { licenseId = remoteLicenseID, eventType = anomalyType, description = description });

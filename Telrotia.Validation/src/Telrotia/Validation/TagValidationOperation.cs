@@ -36,17 +36,17 @@ namespace Telrotia.Validation {
             throw new NotSupportedException();
         }
 
-        public virtual TagValidationOperation deserialize(string a) {
+        public virtual TagValidationOperation deserialize(string data) {
             throw new NotSupportedException();
         }
 
-        public abstract TagException.ErrorCode execute(ref Tag a);
+        public abstract TagException.ErrorCode execute(ref Tag tag);
 
-        public virtual TagException.ErrorCode executeOnLine(ref Tag a) {
+        public virtual TagException.ErrorCode executeOnLine(ref Tag tag) {
             throw new NotSupportedException();
         }
 
-        public abstract TagException.ErrorCode executeOffLine(ref Tag a);
+        public abstract TagException.ErrorCode executeOffLine(ref Tag tag);
 
         // 操作が完了したとみなせる戻り値かを返します
         public virtual bool retCodeIsOk(TagException.ErrorCode code) {

@@ -10,16 +10,16 @@ namespace Telrotia.Validation {
             return typeof(UpdateMaterialList).FullName;
         }
 
-        public override TagException.ErrorCode execute(ref Tag a) {
-            return executeOnLine(ref a);
+        public override TagException.ErrorCode execute(ref Tag tag) {
+            return executeOnLine(ref tag);
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode executeOffLine(ref Tag a) {
+        public override TagException.ErrorCode executeOffLine(ref Tag tag) {
             throw new NotSupportedException();
         }
 
-        public override TagException.ErrorCode executeOnLine(ref Tag a) {
+        public override TagException.ErrorCode executeOnLine(ref Tag tag) {
             return callServer(() => {
                 availableMaterialResponse response = new ConsumablesService().availableMaterial(new availableMaterialRequest { licenseId = remoteLicenseID });
                 checkRemoteError(response.errorCode, response.errorText);

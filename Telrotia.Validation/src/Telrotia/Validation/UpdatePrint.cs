@@ -16,24 +16,24 @@ namespace Telrotia.Validation {
             return string.Format(CultureInfo.InvariantCulture, "{0:R};{1:R}", usedQuantity1, usedQuantity2);
         }
 
-        public override TagValidationOperation deserialize(string a) {
-            string[] parts = a.Split(';');
+        public override TagValidationOperation deserialize(string data) {
+            string[] parts = data.Split(';');
             usedQuantity1 = double.Parse(parts[0], CultureInfo.InvariantCulture);
             usedQuantity2 = double.Parse(parts[1], CultureInfo.InvariantCulture);
             return this;
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode execute(ref Tag a) {
+        public override TagException.ErrorCode execute(ref Tag tag) {
             throw new NotSupportedException();
         }
 
         // 未使用ですが、実装必須のため、残しています。
-        public override TagException.ErrorCode executeOffLine(ref Tag a) {
+        public override TagException.ErrorCode executeOffLine(ref Tag tag) {
             throw new NotSupportedException();
         }
 
-        public override TagException.ErrorCode executeOnLine(ref Tag a) {
+        public override TagException.ErrorCode executeOnLine(ref Tag tag) {
             return callServer(() => {
                 printProcessUpdateResponse response = new ConsumablesService().printProcessUpdate(
                     new printProcessUpdateRequest { deltaConsumedQty = usedQuantity1, deltaConsumedQty2 = usedQuantity2 });
