@@ -16,7 +16,7 @@ internal sealed class ValidationDbContext : global::Microsoft.EntityFrameworkCor
             System.IO.Directory.CreateDirectory(dataDirectory);
         }
         string connectionString = (StringDecoder.Decode(-1984860148) + (dataDirectory + (StringDecoder.Decode(-1984860129) + AppState.GetInstance().DatabaseFile())));
-        global::Microsoft.EntityFrameworkCore.SqliteDbContextOptionsBuilderExtensions.UseSqlite(optionsBuilder, connectionString, ((global::System.Action<global::Microsoft.EntityFrameworkCore.Infrastructure.SqliteDbContextOptionsBuilder>)(null)));
+        global::Microsoft.EntityFrameworkCore.SqliteDbContextOptionsBuilderExtensions.UseSqlite(optionsBuilder, connectionString, null);
     }
 
     protected override void OnModelCreating(global::Microsoft.EntityFrameworkCore.ModelBuilder modelBuilder) {

@@ -46,7 +46,7 @@ namespace Telrotia.Validation {
                 int usageDataLength = TagData.GetUsageDataLength(type);
                 if(usageDataLength >= 0) {
                     //取得対象の Validation のアドレスから取得対象の Usage のブロックの開始アドレスを取得する。
-                    address = valBlockAddress + ValidationCache.ConvertByteToBlockCount(valBlockLength);
+                    address = valBlockAddress + TagData.ConvertByteToBlockCount(valBlockLength);
                     length = usageDataLength;
                 } else {
                     address = -1;

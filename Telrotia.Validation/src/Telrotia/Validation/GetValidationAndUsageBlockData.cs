@@ -45,7 +45,6 @@ namespace Telrotia.Validation {
                 getUsageBlockData = new GetUsageBlockData();
                 getUsageBlockData.format = format;
                 ret = getUsageBlockData.execute(ref tag);
-                int usageBlockAddress = getUsageBlockData.address;
                 usageBlockLength = getUsageBlockData.length;
             }
             if(ret == TagException.ErrorCode.NoError) {

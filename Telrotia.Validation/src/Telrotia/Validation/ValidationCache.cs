@@ -23,10 +23,6 @@ namespace Telrotia.Validation {
             return result;
         }
 
-        public static int ConvertByteToBlockCount(int bytes) {
-            return TagData.ConvertByteToBlockCount(bytes);
-        }
-
         // 運用ライセンスまたは装着された消耗品が、最初に確認したときから変わったか
         public static bool IsMachineLicenseOperatorConsumableChanged() {
             rememberFirst();
