@@ -357,7 +357,7 @@ namespace TELROTIA.Validation.Servicies
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/{2}", this.TagPrefix, serialNumber, "LaserStatus");
-            tagValue = string.Format("{0}", (int)(actualMachineStatus.LaserStatus == null ? 1 : (int)actualMachineStatus.LaserStatus));
+            tagValue = string.Format("{0}", actualMachineStatus.LaserStatus == null ? (int)LaserStatus.Off : (int)actualMachineStatus.LaserStatus);
             publisher.Publish(tagPrefix, Encoding.UTF8.GetBytes(tagValue), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
             tagPrefix = string.Format("{0}/{1}/{2}", this.TagPrefix, serialNumber, "Status");

@@ -481,7 +481,7 @@ namespace TELROTIA.Validation.Servicies
         private void publishTag(string prefix, string tag, string value)
         {
             string fullTag = string.Format("{0}/{1}", prefix, tag);
-            _mqttSubscriber.Publish(fullTag, Encoding.UTF8.GetBytes(value), 2, true);
+            _mqttSubscriber.Publish(fullTag, Encoding.UTF8.GetBytes(value), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
         }
 
         string publishSerialNumber
