@@ -401,26 +401,22 @@ namespace TELROTIA.Validation.Servicies
 
                 if (tag == "RetreiveAllFiles" && pload == "ON")
                 {
+                    try
                     {
-                        try
-                        {
-                            var files = getAllFiles();
-                            publishTag(commissioningPrefix, "AvailableFiles", files);
-                        }
-                        catch (Exception) { }
+                        var files = getAllFiles();
+                        publishTag(commissioningPrefix, "AvailableFiles", files);
                     }
+                    catch (Exception) { }
                 }
 
                 if (tag == "RetreiveQueue" && pload == "ON")
                 {
+                    try
                     {
-                        try
-                        {
-                            var val = queueMngr.GetQueueString();
-                            publishTag(commissioningPrefix, "QueueList", val);
-                        }
-                        catch (Exception) { }
+                        var val = queueMngr.GetQueueString();
+                        publishTag(commissioningPrefix, "QueueList", val);
                     }
+                    catch (Exception) { }
                 }
             }
         }
