@@ -294,7 +294,8 @@ namespace Telrotia.Tests
             File.WriteAllLines(log, Enumerable.Range(0, 17000).Select(i => "line " + i));
             using (Program host = new Program("PrinterHost", Settings(Helpers.FreePort(), "localhost"), dir))
             {
-                Assert.True(Helpers.WaitFor(() => File.ReadAllLines(log).Length < 17000, 30000));
+                // the Logger deletes the log before it moves the cut copy in its place: a read in that moment is not cut back yet
+                Assert.True(Helpers.WaitFor(() => { try { return File.ReadAllLines(log).Length < 17000; } catch (IOException) { return false; } }, 30000));
                 Assert.True(host.Quit());
             }
             string[] lines = File.ReadAllLines(log);
